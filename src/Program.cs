@@ -23,7 +23,22 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Web.Script.Serialization;
 using System.Windows.Forms;
+[assembly:InternalsVisibleTo("FamilyCloudPc.Tests")]
 namespace FamilyCloudPc {
+ internal static class Program{
+  [STAThread]
+  static void Main(string[] args){
+   string name;
+   // Mono has no SIDs, so there the user's name stands in for the SID.
+   try{name=Local.Instance;}catch(NotImplementedException){name=@"Global\FamilyCloud.Pc."+Environment.UserName;}
+   bool created;
+   using(var mutex=new Mutex(true,name,out created)){
+    if(!created)return;
+    Application.EnableVisualStyles();
+    Application.Run(new AgentForm(args.Contains("/background")));
+   }
+  }
+ }
  internal static class Local {
   internal const string Home="https://storage-box.example";
   internal const string Version="1.1.0";
