@@ -40,7 +40,7 @@ namespace FamilyCloudPc {
   }
  }
  internal static class Local {
-  internal const string Home="https://storage-box.example";
+  internal static readonly string Home=Environment.GetEnvironmentVariable("FAMILYCLOUD_HOME")??"https://storage-box.example";
   internal const string Version="1.1.0";
   /// <summary>
   /// The current user's SID is part of the name, so each Windows user gets a separate global name.
