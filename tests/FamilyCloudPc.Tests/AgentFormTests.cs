@@ -19,7 +19,8 @@ namespace FamilyCloudPc.Tests {
 /// <summary>
 /// Sets the environment when the tests load, before Local first reads it: the pairing in a
 /// temporary folder, the home server stand-in on a free loopback port, and stubs/ first on PATH
-/// for shutdown.exe.
+/// for shutdown.exe. Mono sets up Local when it compiles the first method that names it, so no
+/// test constructor names it.
 /// </summary>
 static class Isolated{
  internal static string Home,Log;
