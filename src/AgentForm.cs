@@ -91,8 +91,7 @@ async Task Connect(){
    // This return still runs the finally block, which enables the controls again.
    if(macs.Length==0){status.Text="이 PC의 유선 랜카드를 확인해 주세요.";return;}
    var request=new{code=pairingCode,macs=macs};
-   Pairing answer=await api.Post<Pairing>("pair",null,request,8,CancellationToken.None);
-   Pairing binding=answer;
+   Pairing binding=await api.Post<Pairing>("pair",null,request,8,CancellationToken.None);
    if(binding==null||!binding.Valid())throw new InvalidOperationException();
    // The pairing is written before it becomes live. If the write throws, the generic message is
    // shown and the computer stays unpaired.

@@ -92,7 +92,7 @@ namespace FamilyCloudPc {
      int code=(int)response.StatusCode;
      if(code==204)return null;
      if(code!=200)throw new HttpError(code);
-     var serializer=Local.Json;string text=await response.Content.ReadAsStringAsync().ConfigureAwait(false);return serializer.Deserialize<T>(text);
+     return Local.Json.Deserialize<T>(await response.Content.ReadAsStringAsync().ConfigureAwait(false));
     }
    }}
   }
