@@ -21,7 +21,7 @@ readonly TextBox code=new TextBox{MaxLength=18,Width=240,CharacterCasing=Charact
 readonly Button pair=new Button{Text="PC 연결",AutoSize=true},unlink=new Button{Text="연결 해제",AutoSize=true};
 readonly Label status=new Label{AutoSize=true,MaximumSize=new Size(410,0)};
 readonly NotifyIcon tray;
-readonly PowerApi api=new PowerApi(null);
+readonly PowerApi api=new PowerApi();
 Pairing saved;
 CancellationTokenSource stop;
 Task pollTask;
@@ -96,7 +96,7 @@ async Task Connect(){
    // The pairing is written before it becomes live. If the write throws, the generic message is
    // shown and the computer stays unpaired.
    Local.Replace(Local.Credential,Local.Protect(Local.Json.Serialize(binding)));
-   this.saved=binding;code.Clear();status.Text=this.saved.name+" · NAS 연결 확인 중";
+   saved=binding;code.Clear();status.Text=saved.name+" · NAS 연결 확인 중";
    BeginPolling();
  }catch(HttpError error){
    status.Text=error.Status==409?"등록한 PC와 이 PC의 유선 MAC 주소가 일치하지 않습니다.":
